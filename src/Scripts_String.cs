@@ -48,7 +48,7 @@ namespace GarvoVik
                 return "";
             }
         }
-        public static string FDNum(object valor, int casasdec) { double value = NumericFunctions.To_double(valor); valor = Math.Round(value, casasdec, MidpointRounding.ToEven); return value.ToString("N" + casasdec.ToString()); }
+        public static string FDNum(object valor, int casasdec) { double value = NumericFunctions.To_double(valor); value = Math.Round(value, casasdec, MidpointRounding.ToEven); return value.ToString("N" + casasdec.ToString()); }
         public static string FDNum(object valor, int casadec, string sepmil, string sepdec)
         {
             NumberFormatInfo ninfo = new NumberFormatInfo();

@@ -1063,8 +1063,8 @@ namespace GarvoVik
                     sbErr.AppendLine("Não foram detetadas falhas");
                 }
 
-                sb.AppendLine("{\\rtf1\\ansi\\ansicpg1252\\deff0\\nouicompat\\deflang2070{\\fonttbl{\\f0\\fswiss\\fprq2\\fcharset0 Arial; } {\\f1\\fnil\\fcharset0 Microsoft Sans Serif; } }");
-                sb.AppendLine("{\\colortbl;\\red255\\green0\\blue0;\\red0\\green0\\blue255; }");
+                sb.AppendLine("{\\rtf1\\ansi\\ansicpg1252\\deff0\\nouicompat\\deflang2070{\\fonttbl{\\f0\\fswiss\\fprq2\\fcharset0 Arial;}{\\f1\\fnil\\fcharset0 Microsoft Sans Serif;}}");
+                sb.AppendLine("{\\colortbl;\\red255\\green0\\blue0;\\red0\\green0\\blue255;}");
                 sb.AppendLine("{\\*\\generator Riched20 10.0.26100}\\viewkind4\\uc1");
                 sb.AppendLine("\\pard\\widctlpar\\sa160\\sl252\\slmult1\\kerning2\\b\\f0\\fs24 Relat\\'f3rio final:\\par");
                 sb.AppendLine("\\fs22 Bases de dados convertidas com sucesso:\\par");
@@ -1175,7 +1175,7 @@ namespace GarvoVik
                 // Get index name ...
                 int Li = create_script.IndexOf("[");
                 int Lf = create_script.IndexOf("]");
-                string index_name = create_script.Substring(Li + 1, Lf - Li - 1);
+                string index_name = idx.pkname;
 
                 System.Collections.Generic.List<string> colsInIndex = new List<string>();
                 string tmpTable = string.Format("COLLATE_{0}_Check", dbTable.tableName);
@@ -1190,10 +1190,11 @@ namespace GarvoVik
                     cmd.ExecuteNonQuery();
 
                     // Wee need just a few columns now
+                    bool got = false;
                     foreach (System.Data.DataTable table in set.Tables)
                     {
                         // Extract the index/constraints columns, needed to build our structure ...
-                        bool got = false;
+                        if (got) break;
                         if (table.Columns[0].ColumnName.ToLower().Equals("index_name"))
                         {
                             for (int x = 0; x < table.Rows.Count; x++)
@@ -1365,7 +1366,7 @@ namespace GarvoVik
                         }
 
                         // Create index / constraint in our temp table
-                        cmd.CommandText = idx.create_script.Replace("." + dbTable.tableName, "." + tmpTable);
+                        cmd.CommandText = idx.create_script.Replace("." + dbTable.tableName, "." + tmpTable).Replace("[" + dbTable.tableName + "] ADD CONSTRAINT [", "[" + tmpTable + "] ADD CONSTRAINT [" + tmpTable + "_");
                         cmd.ExecuteNonQuery();
 
                         System.Text.StringBuilder sbc = new StringBuilder();

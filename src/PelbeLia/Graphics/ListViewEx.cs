@@ -155,7 +155,7 @@ namespace GarvoVik
                 {
                     decimal d = MainMod.drdecimal(value);
                     fieldValueText = MainMod.FDNum((double)d, c.colNumDec);
-                    fieldValueAux = d.ToString(MainMod.FDNum1((double)d, c.colNumDec));
+                    fieldValueAux = MainMod.FDNum1((double)d, c.colNumDec);
                     fieldValueAux = MainMod.AlteraSepValorParaPonto(fieldValueAux);
                 }
                 else if (c.colType == ColumnType.colDefValues)

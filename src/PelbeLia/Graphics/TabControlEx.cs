@@ -110,7 +110,6 @@ namespace GarvoVik
                     Rectangle tabRect = GetTabRect(e.Index);
                     tabRect.Y = tabRect.Y + 4;
                     g.DrawString($" {TabPages[e.Index].Text} ", this.Font, SystemBrushes.WindowText, tabRect, sf);
-                    g.Dispose();
                 }
                 catch
                 {

@@ -1,0 +1,136 @@
+using System.Data;
+using System.Data.SqlClient;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using Xunit;
+
+namespace GarvoVik.Tests
+{
+    public class ConvertTests
+    {
+        private const string ExecPassword = "<EXEC_PASSWORD>";
+
+        // Where butConverter_Click writes: "<exe folder>\log\<name>" (under Mono, files of that name beside the exe folder)
+        private static string[] Logs(string prefix, bool clear = false)
+        {
+            string start = Path.GetDirectoryName(Application.ExecutablePath) + "\\log\\" + prefix;
+            string[] found = Directory.Exists(Path.GetDirectoryName(start)) ? Directory.GetFiles(Path.GetDirectoryName(start)).Where(f => f.StartsWith(start)).ToArray() : new string[0];
+            if (clear) foreach (string f in found) File.Delete(f);
+            return found;
+        }
+
+        private static DataSet SpHelp(StandIn server, string database, string table)
+        {
+            using (SqlConnection conn = server.Open(database))
+            using (var cmd = new SqlCommand("sp_help @tn", conn))
+            {
+                cmd.Parameters.Add("@tn", SqlDbType.NVarChar).Value = table;
+                var ds = new DataSet();
+                new SqlDataAdapter(cmd).Fill(ds);
+                return ds;
+            }
+        }
+
+        private static DataTable Set(DataSet ds, string firstColumn)
+        {
+            return ds.Tables.Cast<DataTable>().Single(t => t.Columns[0].ColumnName == firstColumn);
+        }
+
+        private static void Convert(MainWindow w, string database, string execPassword = ExecPassword)
+        {
+            w.List.Items[w.Row(database)].Checked = true;
+            w.Find<TextBox>("txtPassExec").Text = execPassword;
+            w.Click("butConverter");
+        }
+
+        [Fact]
+        public void Converter_ConvertsTheCheckedDatabaseWithItsKeysIndexesAndStatistics_ContinuarClosesTheReport()
+        {
+            Logs("Loja_", true);
+            Logs("Result_", true);
+            using (var server = new StandIn("convert.sql"))
+            using (var w = new MainWindow())
+            {
+                w.Connect(server);
+                Convert(w, "Loja");
+
+                Assert.Single(w.Messages);
+                Assert.StartsWith("FIM!", w.Messages[0]);
+                Assert.Equal(StandIn.Collation, w.List.getColumnValue(w.Row("Loja"), "Collation", true));
+
+                DataSet help = SpHelp(server, "Loja", "Clientes");
+                Assert.Equal(new[] { "Latin1_General_CI_AI", "Latin1_General_CI_AI", "Latin1_General_CI_AI", "Latin1_General_CI_AI", "Latin1_General_CI_AI" },
+                    Set(help, "Column_name").Rows.Cast<DataRow>().Where(r => r["Collation"] != System.DBNull.Value).Select(r => r["Collation"]));
+                Assert.Equal(new[] { "IX_Clientes_Cidade:Cidade(-)", "IX_Clientes_Email:Email", "PK_Clientes:Codigo, Id(-)", "UQ_Clientes_Nome:Nome" },
+                    Set(help, "index_name").Rows.Cast<DataRow>().Select(r => r["index_name"] + ":" + r["index_keys"]).OrderBy(s => s));
+                Assert.Equal(new[] { "PRIMARY KEY (clustered)", "UNIQUE (non-clustered)" },
+                    Set(help, "constraint_type").Rows.Cast<DataRow>().Select(r => (string)r["constraint_type"]).OrderBy(s => s));
+                using (SqlConnection conn = server.Open("Loja"))
+                using (var cmd = new SqlCommand("sp_helpstats 'Clientes'", conn))
+                using (SqlDataReader r = cmd.ExecuteReader())
+                {
+                    Assert.True(r.Read());
+                    Assert.Equal("ST_Clientes_Cidade_Nome", r["statistics_name"]);
+                    Assert.Equal("Cidade, Nome", r["statistics_keys"]);
+                }
+
+                Assert.Single(Directory.GetFiles(server.BackupDir, "BackLoja_*.bak"));
+                Assert.Contains("ALTER TABLE [Clientes] ALTER COLUMN [Nome] nvarchar(60) COLLATE Latin1_General_CI_AI  NOT NULL", File.ReadAllText(Logs("Loja_").Single()));
+                Assert.Single(Logs("Result_"));
+                var panel = w.Find<Panel>("panFinal");
+                Assert.True(panel.Visible);
+                string report = w.Find<RichTextBox>("richTextBox1").Text;
+                Assert.Contains("convertidas com sucesso:\nLoja", report.Replace("\n\n", "\n"));
+                Assert.Contains("detetadas falhas", report);
+                Assert.Contains("DBCC CheckDB([Loja])", report);
+
+                w.Click("butContinuar");
+                Assert.False(panel.Visible);
+            }
+        }
+
+        [Fact]
+        public void Converter_StopsOnKeysThatCollideUnderTheServerCollation()
+        {
+            Logs("Dup_", true);
+            using (var server = new StandIn("duplicates.sql"))
+            using (var w = new MainWindow())
+            {
+                w.Connect(server);
+                Convert(w, "Dup");
+
+                Assert.Single(w.Messages);
+                Assert.StartsWith("Não é possível continuar a operação. Foram encontradas potenciais chaves duplicadas", w.Messages[0]);
+                string log = File.ReadAllText(Logs("Dup_").Single());
+                Assert.Contains("Chaves duplicadas Artigos.UQ_Artigos_Codigo", log);
+                Assert.Contains("The duplicate key value is (abc-1)", log);
+                Assert.Contains("Chaves duplicadas Cidades.IX_Cidades_Nome", log);
+                Assert.DoesNotContain("Falha na verificação", log);
+                Assert.Empty(Directory.GetFiles(server.BackupDir));
+                w.Click("butConnect");
+                Assert.Equal("Latin1_General_CS_AS", w.List.getColumnValue(w.Row("Dup"), "Collation", true));
+            }
+        }
+
+        [Fact]
+        public void Converter_WithoutTheExecutionPasswordDoesNothing_WithoutTheServerCollationSaysSo()
+        {
+            Logs("Loja_", true);
+            using (var server = new StandIn("convert.sql"))
+            using (var w = new MainWindow())
+            {
+                w.Connect(server);
+                Convert(w, "Loja", "wrong");
+                Assert.Empty(w.Messages);
+                Assert.Empty(Logs("Loja_"));
+                w.Click("butConnect");
+                Assert.Equal("Latin1_General_CS_AS", w.List.getColumnValue(w.Row("Loja"), "Collation", true));
+
+                w.Find<Label>("lblCollation").Text = " ";
+                Convert(w, "Loja");
+                Assert.Equal(new[] { "Não foi possível determinar o collation do servidor!" }, w.Messages);
+            }
+        }
+    }
+}
