@@ -230,7 +230,7 @@ namespace GarvoVik {
 
         }
         public static char getKeyCharFromKey(KeyEventArgs k) {
-            int kv = (int)k.KeyCode;
+            int kv = k.KeyValue;
             if (!k.Shift && kv >= 65 && kv <= 90) {
                 //Letras sem o shift precionado.
                 return (char)(kv + 32);

@@ -7,8 +7,7 @@ port, accepts one login, keeps a small catalog in memory (databases, tables, col
 primary keys, unique constraints, indexes, statistics and rows) and answers the
 statements that the program sends (src/GarvoVik/frmMain.cs, src/PelbeLia/Data/cSQL.cs)
 from that catalog.  Unique keys hold under the columns' collations.  Whatever it does not
-know is answered with an error.  See ../../../shared/sqlserver-standin.md, if present,
-and README.md.
+know is answered with an error.  The project's README.md says how to start it.
 
   python3 sqlserver_standin.py --port 14330 --login sa --password Passw0rd \
       --collation Latin1_General_CI_AI --seed demo.sql --backup-dir /tmp/backups
@@ -21,7 +20,6 @@ import datetime
 import decimal
 import os
 import re
-import socket
 import socketserver
 import struct
 import sys
@@ -33,9 +31,8 @@ CHAR_TYPES = {"char", "varchar", "nchar", "nvarchar", "text", "ntext"}
 FIXED_SIZES = {"int": 4, "smallint": 2, "tinyint": 1, "bigint": 8, "bit": 1, "real": 4,
                "float": 8, "money": 8, "smallmoney": 4, "datetime": 8, "smalldatetime": 4,
                "date": 3, "uniqueidentifier": 16, "text": 16, "ntext": 16}
-PRECISIONS = {"int": 10, "smallint": 5, "tinyint": 3, "bigint": 19, "bit": 1, "real": 24,
-              "float": 53, "money": 19, "smallmoney": 10, "datetime": 23, "smalldatetime": 16,
-              "date": 10}
+PRECISIONS = {"int": 10, "smallint": 5, "tinyint": 3, "bigint": 19, "real": 24, "float": 53, "money": 19,
+              "smallmoney": 10, "date": 10}  # the types whose precision sp_help shows
 INT_TYPES = {"int", "smallint", "tinyint", "bigint", "bit"}
 LOCK = threading.RLock()
 
@@ -47,16 +44,12 @@ class SqlError(Exception):
         self.more = []
 
 
-def err(number, message):
-    return SqlError(number, message)
-
-
 # --------------------------------------------------------------------------- collations
 def check_collation(name):
     parts = name.upper().split("_")
     if not re.match(r"^\w+$", name) or not ("BIN" in parts or "BIN2" in parts or
                                              ({"CI", "CS"} & set(parts) and {"AI", "AS"} & set(parts))):
-        raise err(448, "Invalid collation '%s'." % name)
+        raise SqlError(448, "Invalid collation '%s'." % name)
     return name
 
 
@@ -109,7 +102,7 @@ class Column:
             if self.type in ("real", "float"):
                 return float(value)
         except (ValueError, decimal.InvalidOperation):
-            raise err(245, "Conversion failed when converting the value '%s' to data type %s." % (value, self.type))
+            raise SqlError(245, "Conversion failed when converting the value '%s' to data type %s." % (value, self.type))
         return str(value)
 
 
@@ -130,7 +123,7 @@ class Table:
             if c.name.lower() == name.lower():
                 return c
         if must:
-            raise err(207, "Invalid column name '%s'." % name)
+            raise SqlError(207, "Invalid column name '%s'." % name)
         return None
 
     def index(self, name):
@@ -155,7 +148,7 @@ class Database:
     def table(self, name, must=True):
         t = self.tables.get(name.lower())
         if t is None and must:
-            raise err(208, "Invalid object name '%s'." % name)
+            raise SqlError(208, "Invalid object name '%s'." % name)
         return t
 
     def object_exists(self, name):
@@ -213,7 +206,7 @@ class Server:
     def database(self, name, must=True):
         d = self.databases.get(name.lower())
         if d is None and must:
-            raise err(911, "Database '%s' does not exist. Make sure that the name is entered correctly." % name)
+            raise SqlError(911, "Database '%s' does not exist. Make sure that the name is entered correctly." % name)
         return d
 
 
@@ -228,7 +221,7 @@ def tokenize(sql):
     while pos < len(sql):
         m = TOKEN.match(sql, pos)
         if not m:
-            raise err(102, "Incorrect syntax near '%s'." % sql[pos:pos + 10])
+            raise SqlError(102, "Incorrect syntax near '%s'." % sql[pos:pos + 10])
         pos = m.end()
         kind = m.lastgroup
         text = m.group(kind)
@@ -266,7 +259,7 @@ class Parser:
 
     def fail(self):
         kind, text = self.peek()
-        raise err(102, "Incorrect syntax near '%s'." % (text if text is not None else "end of statement"))
+        raise SqlError(102, "Incorrect syntax near '%s'." % (text if text is not None else "end of statement"))
 
     def expect(self, *words):
         if not self.accept(*words):
@@ -302,7 +295,7 @@ class Parser:
         if kind == "var":
             self.pos += 1
             if text.lower() not in self.params:
-                raise err(137, 'Must declare the scalar variable "%s".' % text)
+                raise SqlError(137, 'Must declare the scalar variable "%s".' % text)
             return self.params[text.lower()]
         if self.accept("NULL"):
             return None
@@ -338,7 +331,7 @@ def parse_type(p):
             scale = p.number() if p.accept(",") else 0
             p.expect(")")
     elif ctype not in FIXED_SIZES:
-        raise err(2715, "Column, parameter, or variable #1: Cannot find data type %s." % ctype)
+        raise SqlError(2715, "Column, parameter, or variable #1: Cannot find data type %s." % ctype)
     return ctype, length, prec, scale
 
 
@@ -366,7 +359,7 @@ def parse_column(p, db):
         else:
             break
     if col.collation and ctype not in CHAR_TYPES:
-        raise err(447, "Expression type %s is invalid for COLLATE clause." % ctype)
+        raise SqlError(447, "Expression type %s is invalid for COLLATE clause." % ctype)
     col.nullable = nullable if nullable is not None else not (col.identity or pk is not None)
     return col, pk, uq
 
@@ -393,7 +386,7 @@ def parse_index_tail(p):  # [INCLUDE (...)] [WITH (...)] [ON [filegroup]]
         p.skip_group()
     if p.accept("ON"):
         if p.ident().upper() != "PRIMARY":
-            raise err(1921, "Invalid filegroup specified.")
+            raise SqlError(1921, "Invalid filegroup specified.")
 
 
 # --------------------------------------------------------------------------- execution
@@ -448,7 +441,7 @@ class Session:
             t = self.db.table(parts[-2] if len(parts) > 1 else "?")
             st = next((s for s in t.stats if s[0].lower() == parts[-1].lower()), None)
             if st is None:
-                raise err(3701, "Cannot drop the statistics '%s', because it does not exist or you do not have "
+                raise SqlError(3701, "Cannot drop the statistics '%s', because it does not exist or you do not have "
                                 "permission." % ".".join(parts))
             t.stats.remove(st)
             return ("done", None)
@@ -464,7 +457,7 @@ class Session:
                 args.append(p.ident() if p.peek()[0] in ("word", "id") else p.value())
             p.expect(")")
             if cmd not in ("SHRINKDATABASE", "CLEANTABLE"):
-                raise err(2526, "Incorrect DBCC statement. Check the documentation for the correct DBCC syntax and "
+                raise SqlError(2526, "Incorrect DBCC statement. Check the documentation for the correct DBCC syntax and "
                                 "options.")
             db = self.server.database(str(args[0]))
             if cmd == "CLEANTABLE":
@@ -483,7 +476,7 @@ class Session:
     def create_database(self, p):
         name = p.ident()
         if self.server.database(name, False):
-            raise err(1801, "Database '%s' already exists. Choose a different database name." % name)
+            raise SqlError(1801, "Database '%s' already exists. Choose a different database name." % name)
         collation = check_collation(p.ident()) if p.accept("COLLATE") else self.server.collation
         self.server.databases[name.lower()] = Database(name, collation)
         return ("done", None)
@@ -491,7 +484,7 @@ class Session:
     def create_table(self, p):
         name = p.name()[-1]
         if self.db.object_exists(name):
-            raise err(2714, "There is already an object named '%s' in the database." % name)
+            raise SqlError(2714, "There is already an object named '%s' in the database." % name)
         t = Table(name)
         p.expect("(")
         constraints = []
@@ -501,7 +494,7 @@ class Session:
             else:
                 col, pk, uq = parse_column(p, self.db)
                 if t.col(col.name, False):
-                    raise err(2705, "Column names in each table must be unique. Column name '%s' in table '%s' is "
+                    raise SqlError(2705, "Column names in each table must be unique. Column name '%s' in table '%s' is "
                                     "specified more than once." % (col.name, name))
                 t.columns.append(col)
                 if pk is not None:
@@ -534,27 +527,27 @@ class Session:
 
     def add_index(self, t, name, kind, clustered, keys, unique=True):
         if kind != "IX" and self.db.object_exists(name):
-            raise err(2714, "There is already an object named '%s' in the database." % name)
+            raise SqlError(2714, "There is already an object named '%s' in the database." % name)
         if t.index(name) or any(s[0].lower() == name.lower() for s in t.stats):
-            raise err(1913, "The operation failed because an index or statistics with name '%s' already exists on "
+            raise SqlError(1913, "The operation failed because an index or statistics with name '%s' already exists on "
                             "table 'dbo.%s'." % (name, t.name))
         for k, _ in keys:
             if not t.col(k, False):
-                raise err(1911, "Column name '%s' does not exist in the target table or view." % k)
+                raise SqlError(1911, "Column name '%s' does not exist in the target table or view." % k)
             if kind == "PK" and t.col(k).nullable:
-                raise err(8111, "Cannot define PRIMARY KEY constraint on nullable column '%s' in table '%s'."
+                raise SqlError(8111, "Cannot define PRIMARY KEY constraint on nullable column '%s' in table '%s'."
                           % (k, t.name))
         keys = [(t.col(k).name, d) for k, d in keys]
         if clustered:
             other = next((i for i in t.indexes if i.clustered), None)
             if other:
-                raise err(1902, "Cannot create more than one clustered index on table 'dbo.%s'. Drop the existing "
+                raise SqlError(1902, "Cannot create more than one clustered index on table 'dbo.%s'. Drop the existing "
                                 "clustered index '%s' before creating another." % (t.name, other.name))
         idx = Index(name, kind, clustered, keys, unique)
         if unique:
             dup = t.check_unique(idx, t.rows)
             if dup:
-                raise err(1505, "The CREATE UNIQUE INDEX statement terminated because a duplicate key was found for "
+                raise SqlError(1505, "The CREATE UNIQUE INDEX statement terminated because a duplicate key was found for "
                                 "the object name 'dbo.%s' and the index name '%s'. The duplicate key value is %s."
                           % (t.name, name, dup))
         t.indexes.append(idx)
@@ -583,7 +576,7 @@ class Session:
             while not p.done() and not p.at(";"):
                 p.pos += 1
         if t.index(name) or any(s[0].lower() == name.lower() for s in t.stats):
-            raise err(1913, "The operation failed because an index or statistics with name '%s' already exists on "
+            raise SqlError(1913, "The operation failed because an index or statistics with name '%s' already exists on "
                             "table 'dbo.%s'." % (name, t.name))
         t.stats.append((name, [t.col(k).name for k, _ in keys]))
         return ("done", None)
@@ -599,10 +592,10 @@ class Session:
             while True:
                 col, pk, uq = parse_column(p, self.db)
                 if t.col(col.name, False):
-                    raise err(2705, "Column names in each table must be unique. Column name '%s' in table '%s' is "
+                    raise SqlError(2705, "Column names in each table must be unique. Column name '%s' in table '%s' is "
                                     "specified more than once." % (col.name, t.name))
                 if t.rows and not col.nullable and not col.identity:
-                    raise err(4901, "ALTER TABLE only allows columns to be added that can contain nulls, or have a "
+                    raise SqlError(4901, "ALTER TABLE only allows columns to be added that can contain nulls, or have a "
                                     "DEFAULT definition specified. Column '%s' cannot be added to non-empty table "
                                     "'%s' because it does not satisfy these conditions." % (col.name, t.name))
                 t.columns.append(col)
@@ -620,12 +613,12 @@ class Session:
             users = [("index", i.name) for i in t.indexes if col.name in [k for k, _ in i.keys]]
             users += [("statistics", s[0]) for s in t.stats if col.name in s[1]]
             if users:
-                e = err(5074, "The %s '%s' is dependent on column '%s'." % (users[0][0], users[0][1], col.name))
+                e = SqlError(5074, "The %s '%s' is dependent on column '%s'." % (users[0][0], users[0][1], col.name))
                 e.more = [(4922, "ALTER TABLE ALTER COLUMN %s failed because one or more objects access this column."
                            % col.name)]
                 raise e
             if not nullable and any(r[col.name.lower()] is None for r in t.rows):
-                raise err(515, "Cannot insert the value NULL into column '%s', table '%s.dbo.%s'; column does not "
+                raise SqlError(515, "Cannot insert the value NULL into column '%s', table '%s.dbo.%s'; column does not "
                                "allow nulls. UPDATE fails." % (col.name, self.db.name, t.name))
             col.type, col.length, col.prec, col.scale, col.nullable = ctype, length, prec, scale, nullable
             col.collation = (collation or self.db.collation) if ctype in CHAR_TYPES else None
@@ -636,7 +629,7 @@ class Session:
             name = p.ident()
             idx = t.index(name)
             if idx is None or idx.kind == "IX":
-                e = err(3728, "'%s' is not a constraint." % name)
+                e = SqlError(3728, "'%s' is not a constraint." % name)
                 e.more = [(3727, "Could not drop constraint. See previous errors.")]
                 raise e
             t.indexes.remove(idx)
@@ -651,10 +644,10 @@ class Session:
             t, name = self.db.table(parts[-2] if len(parts) > 1 else "?"), parts[-1]
         idx = t.index(name)
         if idx is None:
-            raise err(3701, "Cannot drop the index '%s.%s', because it does not exist or you do not have permission."
+            raise SqlError(3701, "Cannot drop the index '%s.%s', because it does not exist or you do not have permission."
                       % (t.name, name))
         if idx.kind != "IX":
-            raise err(3723, "An explicit DROP INDEX is not allowed on index '%s.%s'. It is being used for %s "
+            raise SqlError(3723, "An explicit DROP INDEX is not allowed on index '%s.%s'. It is being used for %s "
                             "constraint enforcement." % (t.name, name, "PRIMARY KEY" if idx.kind == "PK" else
                                                          "UNIQUE KEY"))
         t.indexes.remove(idx)
@@ -700,7 +693,7 @@ class Session:
             tuples = [[row[n] for n in names] for row in src.rows]
         for vals in tuples:
             if len(vals) != len(cols):
-                raise err(110 if len(vals) < len(cols) else 109, "There are %s columns in the INSERT statement than "
+                raise SqlError(110 if len(vals) < len(cols) else 109, "There are %s columns in the INSERT statement than "
                           "values specified in the VALUES clause." % ("fewer" if len(vals) < len(cols) else "more"))
         new_rows, counters = [], dict(t.next_identity)
         for vals in tuples:
@@ -716,17 +709,17 @@ class Session:
                 else:
                     row[key] = None
                 if row[key] is None and not c.nullable:
-                    raise err(515, "Cannot insert the value NULL into column '%s', table '%s.dbo.%s'; column does "
+                    raise SqlError(515, "Cannot insert the value NULL into column '%s', table '%s.dbo.%s'; column does "
                                    "not allow nulls. INSERT fails." % (c.name, self.db.name, t.name))
             new_rows.append(row)
         for idx in t.indexes:
             if idx.unique:
                 dup = t.check_unique(idx, t.rows + new_rows)
                 if dup and idx.kind == "IX":
-                    raise err(2601, "Cannot insert duplicate key row in object 'dbo.%s' with unique index '%s'. The "
+                    raise SqlError(2601, "Cannot insert duplicate key row in object 'dbo.%s' with unique index '%s'. The "
                                     "duplicate key value is %s." % (t.name, idx.name, dup))
                 if dup:
-                    raise err(2627, "Violation of %s constraint '%s'. Cannot insert duplicate key in object 'dbo.%s'. "
+                    raise SqlError(2627, "Violation of %s constraint '%s'. Cannot insert duplicate key in object 'dbo.%s'. "
                                     "The duplicate key value is %s." % (
                                         "PRIMARY KEY" if idx.kind == "PK" else "UNIQUE KEY", idx.name, t.name, dup))
         t.rows.extend(new_rows)
@@ -750,7 +743,7 @@ class Session:
     def proc_table(self, name):
         t = self.db.table(str(name or ""), False)
         if t is None:
-            raise err(15009, "The object '%s' does not exist in database '%s' or is invalid for this operation."
+            raise SqlError(15009, "The object '%s' does not exist in database '%s' or is invalid for this operation."
                       % (name, self.db.name))
         return t
 
@@ -762,7 +755,8 @@ class Session:
             created = "%s %2d %d" % (db.created.strftime("%b"), db.created.day, db.created.year)
             status = ("Status=ONLINE, Updateability=READ_WRITE, UserAccess=MULTI_USER, Recovery=FULL, Version=904, "
                       "Collation=%s, SQLSortOrder=0, IsAutoCreateStatistics, IsAutoUpdateStatistics" % db.collation)
-            size = "%10.2f MB" % (len(db.script().encode("utf-8")) / 1048576.0)
+            pages = sum(1 + len(t.indexes) for t in db.tables.values())  # a data page per table and index
+            size = "%10.2f MB" % ((8192 * pages + len(db.script().encode("utf-8"))) / 1048576.0)
             rows.append([db.name, size, self.server.login, str(ids[db.name.lower()]), created, status, "150"])
         return ("rows", ["name", "db_size", "owner", "dbid", "created", "status", "compatibility_level"], rows)
 
@@ -778,7 +772,7 @@ class Session:
         for c in t.columns:
             numeric = c.type in PRECISIONS or c.type in ("numeric", "decimal")
             prec = str(c.prec if c.prec is not None else PRECISIONS.get(c.type, "")) if numeric else ""
-            scale = str(c.scale if c.scale is not None else 0) if numeric and c.type not in ("real", "float") else ""
+            scale = str(c.scale if c.scale is not None else 0) if numeric and c.type not in ("real", "float", "date") else ""
             cols.append([c.name, c.type, "no", str(c.max_length()), prec.ljust(5), scale.ljust(5),
                          "yes" if c.nullable else "no", "no" if c.type in CHAR_TYPES else "(n/a)",
                          "no" if c.type in CHAR_TYPES else "(n/a)", c.collation])
@@ -819,7 +813,7 @@ class Session:
             m = re.search(r"i\.is_primary_key = (\d) and i\.is_unique_constraint = (\d) and object_name\(i\.object_id\)"
                           r" ?= ?@(\w+)", q)
             if not m:
-                raise err(102, "Incorrect syntax near 'WHERE'.")
+                raise SqlError(102, "Incorrect syntax near 'WHERE'.")
             t = self.db.table(str(params.get("@" + m.group(3), "")), False)
             kind = {("1", "0"): "PK", ("0", "1"): "UQ", ("0", "0"): "IX"}.get(m.group(1, 2))
             rows = []
@@ -851,7 +845,7 @@ class Session:
         if "from sys.columns c" in q:
             m = re.search(r"where t\.(?:object_id = object_id\(@(\w+)\)|name = @(\w+))$", q)
             if not m:
-                raise err(102, "Incorrect syntax near 'WHERE'.")
+                raise SqlError(102, "Incorrect syntax near 'WHERE'.")
             t = self.db.table(str(params.get("@" + (m.group(1) or m.group(2)), "")), False)
             names = ["name", "Data_MaxLen", "collation_name", "DataTypeName", "Type_MaxLen"]
             nullable = "c.is_nullable" in q

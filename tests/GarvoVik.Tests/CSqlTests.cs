@@ -7,19 +7,9 @@ namespace GarvoVik.Tests
 {
     public class CSqlTests
     {
-        private static DataSet SpHelp(SqlConnection conn, string table)
-        {
-            var cmd = new SqlCommand("sp_help @tn", conn);
-            cmd.Parameters.Add("@tn", SqlDbType.NVarChar).Value = table;
-            var ds = new DataSet();
-            new SqlDataAdapter(cmd).Fill(ds);
-            return ds;
-        }
-
         private static string[] Rows(DataSet ds, string firstColumn, params string[] columns)
         {
-            return ds.Tables.Cast<DataTable>().Single(t => t.Columns[0].ColumnName == firstColumn).Rows.Cast<DataRow>()
-                .Select(r => string.Join(" ", columns.Select(c => r[c].ToString().Trim()))).ToArray();
+            return StandIn.Set(ds, firstColumn).Select(r => string.Join(" ", columns.Select(c => r[c].ToString().Trim()))).ToArray();
         }
 
         [Fact]
@@ -34,7 +24,7 @@ namespace GarvoVik.Tests
                 Assert.True(cSQL.CreateIndex(conn, "Teste", "IX_Teste_Nome", "Nome", true, false));
                 Assert.True(cSQL.ExecStatement(conn, "Insert Into Teste (Nome) Values ('a'), ('b')"));
 
-                DataSet help = SpHelp(conn, "Teste");
+                DataSet help = StandIn.SpHelp(conn, "Teste");
                 Assert.Equal(new[] { "NumRegisto numeric 9 no", "Nome varchar 200 no" }, Rows(help, "Column_name", "Column_name", "Type", "Length", "Nullable"));
                 Assert.Equal(new[] { "NumRegisto 1 1" }, Rows(help, "Identity", "Identity", "Seed", "Increment"));
                 Assert.Equal(new[] { "PK_Teste clustered, unique, primary key located on PRIMARY", "IX_Teste_Nome nonclustered, unique located on PRIMARY" },

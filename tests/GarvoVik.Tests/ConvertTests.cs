@@ -7,8 +7,18 @@ using Xunit;
 
 namespace GarvoVik.Tests
 {
-    public class ConvertTests
+    public class ConvertTests : System.IDisposable
     {
+        public ConvertTests()
+        {
+            Dispose();
+        }
+
+        public void Dispose()
+        {
+            foreach (string prefix in new[] { "Loja_", "Dup_", "Result_" }) Logs(prefix, true);
+        }
+
         private const string ExecPassword = "<EXEC_PASSWORD>";
 
         // Where butConverter_Click writes: "<exe folder>\log\<name>" (under Mono, files of that name beside the exe folder)
@@ -18,23 +28,6 @@ namespace GarvoVik.Tests
             string[] found = Directory.Exists(Path.GetDirectoryName(start)) ? Directory.GetFiles(Path.GetDirectoryName(start)).Where(f => f.StartsWith(start)).ToArray() : new string[0];
             if (clear) foreach (string f in found) File.Delete(f);
             return found;
-        }
-
-        private static DataSet SpHelp(StandIn server, string database, string table)
-        {
-            using (SqlConnection conn = server.Open(database))
-            using (var cmd = new SqlCommand("sp_help @tn", conn))
-            {
-                cmd.Parameters.Add("@tn", SqlDbType.NVarChar).Value = table;
-                var ds = new DataSet();
-                new SqlDataAdapter(cmd).Fill(ds);
-                return ds;
-            }
-        }
-
-        private static DataTable Set(DataSet ds, string firstColumn)
-        {
-            return ds.Tables.Cast<DataTable>().Single(t => t.Columns[0].ColumnName == firstColumn);
         }
 
         private static void Convert(MainWindow w, string database, string execPassword = ExecPassword)
@@ -47,8 +40,6 @@ namespace GarvoVik.Tests
         [Fact]
         public void Converter_ConvertsTheCheckedDatabaseWithItsKeysIndexesAndStatistics_ContinuarClosesTheReport()
         {
-            Logs("Loja_", true);
-            Logs("Result_", true);
             using (var server = new StandIn("convert.sql"))
             using (var w = new MainWindow())
             {
@@ -59,13 +50,14 @@ namespace GarvoVik.Tests
                 Assert.StartsWith("FIM!", w.Messages[0]);
                 Assert.Equal(StandIn.Collation, w.List.getColumnValue(w.Row("Loja"), "Collation", true));
 
-                DataSet help = SpHelp(server, "Loja", "Clientes");
+                DataSet help;
+                using (SqlConnection conn = server.Open("Loja")) help = StandIn.SpHelp(conn, "Clientes");
                 Assert.Equal(new[] { "Latin1_General_CI_AI", "Latin1_General_CI_AI", "Latin1_General_CI_AI", "Latin1_General_CI_AI", "Latin1_General_CI_AI" },
-                    Set(help, "Column_name").Rows.Cast<DataRow>().Where(r => r["Collation"] != System.DBNull.Value).Select(r => r["Collation"]));
+                    StandIn.Set(help, "Column_name").Where(r => r["Collation"] != System.DBNull.Value).Select(r => r["Collation"]));
                 Assert.Equal(new[] { "IX_Clientes_Cidade:Cidade(-)", "IX_Clientes_Email:Email", "PK_Clientes:Codigo, Id(-)", "UQ_Clientes_Nome:Nome" },
-                    Set(help, "index_name").Rows.Cast<DataRow>().Select(r => r["index_name"] + ":" + r["index_keys"]).OrderBy(s => s));
+                    StandIn.Set(help, "index_name").Select(r => r["index_name"] + ":" + r["index_keys"]).OrderBy(s => s));
                 Assert.Equal(new[] { "PRIMARY KEY (clustered)", "UNIQUE (non-clustered)" },
-                    Set(help, "constraint_type").Rows.Cast<DataRow>().Select(r => (string)r["constraint_type"]).OrderBy(s => s));
+                    StandIn.Set(help, "constraint_type").Select(r => (string)r["constraint_type"]).OrderBy(s => s));
                 using (SqlConnection conn = server.Open("Loja"))
                 using (var cmd = new SqlCommand("sp_helpstats 'Clientes'", conn))
                 using (SqlDataReader r = cmd.ExecuteReader())
@@ -93,7 +85,6 @@ namespace GarvoVik.Tests
         [Fact]
         public void Converter_StopsOnKeysThatCollideUnderTheServerCollation()
         {
-            Logs("Dup_", true);
             using (var server = new StandIn("duplicates.sql"))
             using (var w = new MainWindow())
             {
@@ -116,7 +107,6 @@ namespace GarvoVik.Tests
         [Fact]
         public void Converter_WithoutTheExecutionPasswordDoesNothing_WithoutTheServerCollationSaysSo()
         {
-            Logs("Loja_", true);
             using (var server = new StandIn("convert.sql"))
             using (var w = new MainWindow())
             {

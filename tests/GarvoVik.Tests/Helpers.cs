@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
 using System.Data.SqlClient;
 using System.Diagnostics;
 using System.IO;
@@ -38,6 +39,21 @@ namespace GarvoVik.Tests
             var conn = new SqlConnection(MainMod.ConnStrManual(Server, database, Login, Password));
             conn.Open();
             return conn;
+        }
+
+        /// <summary>sp_help's result sets for a table, and the one whose first column is named so</summary>
+        public static DataSet SpHelp(SqlConnection conn, string table)
+        {
+            var cmd = new SqlCommand("sp_help @tn", conn);
+            cmd.Parameters.Add("@tn", SqlDbType.NVarChar).Value = table;
+            var ds = new DataSet();
+            new SqlDataAdapter(cmd).Fill(ds);
+            return ds;
+        }
+
+        public static DataRow[] Set(DataSet ds, string firstColumn)
+        {
+            return ds.Tables.Cast<DataTable>().Single(t => t.Columns[0].ColumnName == firstColumn).Rows.Cast<DataRow>().ToArray();
         }
 
         public static string RepoPath(string relative)
