@@ -52,8 +52,8 @@ namespace GarvoVik.Tests
 
                 DataSet help;
                 using (SqlConnection conn = server.Open("Loja")) help = StandIn.SpHelp(conn, "Clientes");
-                Assert.Equal(new[] { "Latin1_General_CI_AI", "Latin1_General_CI_AI", "Latin1_General_CI_AI", "Latin1_General_CI_AI", "Latin1_General_CI_AI" },
-                    StandIn.Set(help, "Column_name").Where(r => r["Collation"] != System.DBNull.Value).Select(r => r["Collation"]));
+                Assert.Equal(Enumerable.Repeat(StandIn.Collation, 5),
+                    StandIn.Set(help, "Column_name").Where(r => r["Collation"] != System.DBNull.Value).Select(r => (string)r["Collation"]));
                 Assert.Equal(new[] { "IX_Clientes_Cidade:Cidade(-)", "IX_Clientes_Email:Email", "PK_Clientes:Codigo, Id(-)", "UQ_Clientes_Nome:Nome" },
                     StandIn.Set(help, "index_name").Select(r => r["index_name"] + ":" + r["index_keys"]).OrderBy(s => s));
                 Assert.Equal(new[] { "PRIMARY KEY (clustered)", "UNIQUE (non-clustered)" },
