@@ -129,6 +129,19 @@ class Table:
     def index(self, name):
         return next((i for i in self.indexes if i.name.lower() == name.lower()), None)
 
+    def add_column(self, col):
+        if self.col(col.name, False):
+            raise SqlError(2705, "Column names in each table must be unique. Column name '%s' in table '%s' is "
+                                 "specified more than once." % (col.name, self.name))
+        self.columns.append(col)
+        for row in self.rows:
+            row[col.name.lower()] = None
+
+    def check_free_name(self, name):  # index and statistics names, per table
+        if self.index(name) or any(s[0].lower() == name.lower() for s in self.stats):
+            raise SqlError(1913, "The operation failed because an index or statistics with name '%s' already exists "
+                                 "on table 'dbo.%s'." % (name, self.name))
+
     def check_unique(self, idx, rows):
         seen = {}
         for row in rows:
@@ -151,9 +164,10 @@ class Database:
             raise SqlError(208, "Invalid object name '%s'." % name)
         return t
 
-    def object_exists(self, name):
-        return name.lower() in self.tables or any(
-            i.name.lower() == name.lower() for t in self.tables.values() for i in t.indexes if i.kind != "IX")
+    def check_free_name(self, name):  # tables and constraints share one namespace
+        if name.lower() in self.tables or any(
+                i.name.lower() == name.lower() for t in self.tables.values() for i in t.indexes if i.kind != "IX"):
+            raise SqlError(2714, "There is already an object named '%s' in the database." % name)
 
     def script(self):
         """The database's content as T-SQL (what BACKUP DATABASE writes)."""
@@ -301,6 +315,9 @@ class Parser:
             return None
         return self.number()
 
+    def arg(self):  # a name, a literal or a variable
+        return self.ident() if self.peek()[0] in ("word", "id") else self.value()
+
     def skip_group(self):  # a balanced ( ... )
         self.expect("(")
         depth = 1
@@ -442,7 +459,7 @@ class Session:
             st = next((s for s in t.stats if s[0].lower() == parts[-1].lower()), None)
             if st is None:
                 raise SqlError(3701, "Cannot drop the statistics '%s', because it does not exist or you do not have "
-                                "permission." % ".".join(parts))
+                                     "permission." % ".".join(parts))
             t.stats.remove(st)
             return ("done", None)
         if p.accept("INSERT"):
@@ -452,13 +469,13 @@ class Session:
         if p.accept("DBCC"):
             cmd = p.ident().upper()
             p.expect("(")
-            args = [p.ident() if p.peek()[0] in ("word", "id") else p.value()]
+            args = [p.arg()]
             while p.accept(","):
-                args.append(p.ident() if p.peek()[0] in ("word", "id") else p.value())
+                args.append(p.arg())
             p.expect(")")
             if cmd not in ("SHRINKDATABASE", "CLEANTABLE"):
                 raise SqlError(2526, "Incorrect DBCC statement. Check the documentation for the correct DBCC syntax and "
-                                "options.")
+                                     "options.")
             db = self.server.database(str(args[0]))
             if cmd == "CLEANTABLE":
                 db.table(str(args[1]))
@@ -469,7 +486,7 @@ class Session:
             p.pos += 1
             arg = None
             if not p.done() and not p.at(";"):
-                arg = p.ident() if p.peek()[0] in ("word", "id") else p.value()
+                arg = p.arg()
             return getattr(self, proc.lower())(arg)
         p.fail()
 
@@ -483,8 +500,7 @@ class Session:
 
     def create_table(self, p):
         name = p.name()[-1]
-        if self.db.object_exists(name):
-            raise SqlError(2714, "There is already an object named '%s' in the database." % name)
+        self.db.check_free_name(name)
         t = Table(name)
         p.expect("(")
         constraints = []
@@ -493,10 +509,7 @@ class Session:
                 constraints.append(self.parse_constraint(p, p.ident()))
             else:
                 col, pk, uq = parse_column(p, self.db)
-                if t.col(col.name, False):
-                    raise SqlError(2705, "Column names in each table must be unique. Column name '%s' in table '%s' is "
-                                    "specified more than once." % (col.name, name))
-                t.columns.append(col)
+                t.add_column(col)
                 if pk is not None:
                     constraints.append(("PK__%s" % name, "PK", pk, [(col.name, False)]))
                 if uq:
@@ -526,11 +539,9 @@ class Session:
         return cname, kind, clustered, keys
 
     def add_index(self, t, name, kind, clustered, keys, unique=True):
-        if kind != "IX" and self.db.object_exists(name):
-            raise SqlError(2714, "There is already an object named '%s' in the database." % name)
-        if t.index(name) or any(s[0].lower() == name.lower() for s in t.stats):
-            raise SqlError(1913, "The operation failed because an index or statistics with name '%s' already exists on "
-                            "table 'dbo.%s'." % (name, t.name))
+        if kind != "IX":
+            self.db.check_free_name(name)
+        t.check_free_name(name)
         for k, _ in keys:
             if not t.col(k, False):
                 raise SqlError(1911, "Column name '%s' does not exist in the target table or view." % k)
@@ -542,13 +553,13 @@ class Session:
             other = next((i for i in t.indexes if i.clustered), None)
             if other:
                 raise SqlError(1902, "Cannot create more than one clustered index on table 'dbo.%s'. Drop the existing "
-                                "clustered index '%s' before creating another." % (t.name, other.name))
+                                     "clustered index '%s' before creating another." % (t.name, other.name))
         idx = Index(name, kind, clustered, keys, unique)
         if unique:
             dup = t.check_unique(idx, t.rows)
             if dup:
                 raise SqlError(1505, "The CREATE UNIQUE INDEX statement terminated because a duplicate key was found for "
-                                "the object name 'dbo.%s' and the index name '%s'. The duplicate key value is %s."
+                                     "the object name 'dbo.%s' and the index name '%s'. The duplicate key value is %s."
                           % (t.name, name, dup))
         t.indexes.append(idx)
 
@@ -575,9 +586,7 @@ class Session:
         if p.accept("WITH"):
             while not p.done() and not p.at(";"):
                 p.pos += 1
-        if t.index(name) or any(s[0].lower() == name.lower() for s in t.stats):
-            raise SqlError(1913, "The operation failed because an index or statistics with name '%s' already exists on "
-                            "table 'dbo.%s'." % (name, t.name))
+        t.check_free_name(name)
         t.stats.append((name, [t.col(k).name for k, _ in keys]))
         return ("done", None)
 
@@ -591,16 +600,11 @@ class Session:
                 return ("done", None)
             while True:
                 col, pk, uq = parse_column(p, self.db)
-                if t.col(col.name, False):
-                    raise SqlError(2705, "Column names in each table must be unique. Column name '%s' in table '%s' is "
-                                    "specified more than once." % (col.name, t.name))
                 if t.rows and not col.nullable and not col.identity:
                     raise SqlError(4901, "ALTER TABLE only allows columns to be added that can contain nulls, or have a "
-                                    "DEFAULT definition specified. Column '%s' cannot be added to non-empty table "
+                                         "DEFAULT definition specified. Column '%s' cannot be added to non-empty table "
                                     "'%s' because it does not satisfy these conditions." % (col.name, t.name))
-                t.columns.append(col)
-                for row in t.rows:
-                    row[col.name.lower()] = None
+                t.add_column(col)
                 if not p.accept(","):
                     break
             return ("done", None)
@@ -619,7 +623,7 @@ class Session:
                 raise e
             if not nullable and any(r[col.name.lower()] is None for r in t.rows):
                 raise SqlError(515, "Cannot insert the value NULL into column '%s', table '%s.dbo.%s'; column does not "
-                               "allow nulls. UPDATE fails." % (col.name, self.db.name, t.name))
+                                    "allow nulls. UPDATE fails." % (col.name, self.db.name, t.name))
             col.type, col.length, col.prec, col.scale, col.nullable = ctype, length, prec, scale, nullable
             col.collation = (collation or self.db.collation) if ctype in CHAR_TYPES else None
             for row in t.rows:
@@ -648,7 +652,7 @@ class Session:
                       % (t.name, name))
         if idx.kind != "IX":
             raise SqlError(3723, "An explicit DROP INDEX is not allowed on index '%s.%s'. It is being used for %s "
-                            "constraint enforcement." % (t.name, name, "PRIMARY KEY" if idx.kind == "PK" else
+                                 "constraint enforcement." % (t.name, name, "PRIMARY KEY" if idx.kind == "PK" else
                                                          "UNIQUE KEY"))
         t.indexes.remove(idx)
         return ("done", None)
@@ -710,17 +714,17 @@ class Session:
                     row[key] = None
                 if row[key] is None and not c.nullable:
                     raise SqlError(515, "Cannot insert the value NULL into column '%s', table '%s.dbo.%s'; column does "
-                                   "not allow nulls. INSERT fails." % (c.name, self.db.name, t.name))
+                                        "not allow nulls. INSERT fails." % (c.name, self.db.name, t.name))
             new_rows.append(row)
         for idx in t.indexes:
             if idx.unique:
                 dup = t.check_unique(idx, t.rows + new_rows)
                 if dup and idx.kind == "IX":
                     raise SqlError(2601, "Cannot insert duplicate key row in object 'dbo.%s' with unique index '%s'. The "
-                                    "duplicate key value is %s." % (t.name, idx.name, dup))
+                                         "duplicate key value is %s." % (t.name, idx.name, dup))
                 if dup:
                     raise SqlError(2627, "Violation of %s constraint '%s'. Cannot insert duplicate key in object 'dbo.%s'. "
-                                    "The duplicate key value is %s." % (
+                                         "The duplicate key value is %s." % (
                                         "PRIMARY KEY" if idx.kind == "PK" else "UNIQUE KEY", idx.name, t.name, dup))
         t.rows.extend(new_rows)
         t.next_identity = counters
