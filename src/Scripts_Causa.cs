@@ -180,6 +180,7 @@ namespace GarvoVik {
                     }
                 }
                 elog.WriteEntry(sb.ToString(), tipo);
+                elog.Dispose();
             } catch { }
         }
         public static void Espera(int nMilisec) {
@@ -342,7 +343,7 @@ namespace GarvoVik {
             string r = "";
             while (true) {
                 int i = Texto.IndexOf("<[yyyymmdd]>");
-                if (i > 0) {
+                if (i >= 0) {
                     string v1 = Texto.Substring(0, i);
                     string v2 = Texto.Substring(i + 12, 10);
                     if (v2.Trim().Length > 0) {

@@ -7,6 +7,7 @@ namespace GarvoVik
         public static int To_int(object value)
         {
             int ret = 0;
+            if (value == null) { return 0; }
             Type tp = value.GetType();
             if (tp.Equals(typeof(double)) || tp.Equals(typeof(decimal)) || tp.Equals(typeof(float)))
             {
@@ -71,6 +72,7 @@ namespace GarvoVik
         public static long To_long(object value)
         {
             long ret = 0;
+            if (value == null) { return 0; }
             Type tp = value.GetType();
             if (tp.Equals(typeof(double))
                 || tp.Equals(typeof(decimal))

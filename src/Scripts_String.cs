@@ -57,10 +57,10 @@ namespace GarvoVik
             ninfo.NumberDecimalSeparator = sepdec;
             ninfo.NumberNegativePattern = 1;
             ninfo.NumberGroupSeparator = sepmil;
-            ninfo.NumberGroupSizes = new int[] { 0 };
+            ninfo.NumberGroupSizes = new int[] { 3 };
             double value = NumericFunctions.To_double(valor);
             value = Math.Round(value, casadec, MidpointRounding.ToEven);
-            string strRet = value.ToString(ninfo);
+            string strRet = value.ToString("N" + casadec.ToString(), ninfo);
             return strRet;
         }
         public static string Lista_Meses = "01:Janeiro;02:Fevereiro;03:Março;04:Abril;05:Maio;06:Junho;07:Julho;08:Agosto;09:Setembro;10:Outubro;11:Novembro;12:Dezembro;";

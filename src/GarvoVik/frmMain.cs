@@ -112,6 +112,7 @@ namespace GarvoVik
 
             catch (Exception e)
             {
+                conn.Dispose();
                 System.Windows.Forms.Cursor.Current = System.Windows.Forms.Cursors.Default;
                 MessageBox.Show(string.Format("Ocorreu uma falha ao conectar.\r\n{0}", e.Message),
                     "Atenção:",MessageBoxButtons.OK,MessageBoxIcon.Warning);
@@ -766,7 +767,7 @@ namespace GarvoVik
                             cmd = new System.Data.SqlClient.SqlCommand();
                             cmd.Connection = conn;
 
-
+                            bool failed = false;
                             for (int ii = 0; ii < tablesInfo.Count; ii++)
                             {
                                 string table_name = tablesInfo[ii].tableName;
@@ -983,7 +984,7 @@ namespace GarvoVik
                                 }
                                 catch (Exception ex)
                                 {
-                                    sbErr.Append("\\par");
+                                    sbErr.AppendLine("\\par");
                                     sbErr.AppendLine(DB_Name);
                                     sbErr.Append("\\par");
                                     writer.WriteLine("--Falha:\r\n--Tabela: {0}\r\n{1}", table_name, ex.Message);
@@ -991,6 +992,7 @@ namespace GarvoVik
                                     MessageBox.Show(string.Format("Ocorreu na conversão.\r\n{0}", ex.Message),
                                        "Atenção:", MessageBoxButtons.OK, MessageBoxIcon.Error);
 
+                                    failed = true;
                                     break;
                                 }
                                 finally
@@ -1006,15 +1008,18 @@ namespace GarvoVik
                             }
 
 
-                            lblInfo.Text = string.Format("Processando base de dados ({0}), shrink ", DB_Name);
-                            lblInfo.Refresh();
-                            cmd.CommandText = string.Format("DBCC SHRINKDATABASE ([{0}])", DB_Name);
-                            writer.WriteLine(cmd.CommandText);
-                            cmd.ExecuteNonQuery();
+                            if (!failed)
+                            {
+                                lblInfo.Text = string.Format("Processando base de dados ({0}), shrink ", DB_Name);
+                                lblInfo.Refresh();
+                                cmd.CommandText = string.Format("DBCC SHRINKDATABASE ([{0}])", DB_Name);
+                                writer.WriteLine(cmd.CommandText);
+                                cmd.ExecuteNonQuery();
 
-                            sbOk.AppendLine("\\par");
-                            sbOk.AppendLine(DB_Name);
-                            sbOk.AppendLine("\\par");
+                                sbOk.AppendLine("\\par");
+                                sbOk.AppendLine(DB_Name);
+                                sbOk.AppendLine("\\par");
+                            }
 
                             pgBar.Value = pgBar.Maximum;
                             pgBar.Refresh();
@@ -1115,7 +1120,7 @@ namespace GarvoVik
 
             for (int i = 0; i < dbTable.lstPK.Count; i++)
             {
-                if (dbTable.lstPK[i].create_script.ToLower().Contains("unique"))
+                if (dbTable.lstPK[i].create_script.ToLower().Contains("primary key"))
                 {
                     if (ds == null)
                         ds = Load_spHelpDataSet(conn, dbTable.tableName);
@@ -1169,7 +1174,7 @@ namespace GarvoVik
 
             create_script = idx.create_script;
 
-            if (create_script.ToLower().Contains("unique"))
+            if (create_script.ToLower().Contains("unique") || create_script.ToLower().Contains("primary key"))
             {
 
                 // Get index name ...

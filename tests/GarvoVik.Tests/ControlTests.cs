@@ -86,6 +86,10 @@ namespace GarvoVik.Tests
 
                 combo.Chave = "9";
                 Assert.Equal("3", combo.Chave);
+
+                int fired = keys.Count;
+                combo.SelectedIndex = -1;   // no selection: no key to report
+                Assert.Equal(fired, keys.Count);
             }
         }
 

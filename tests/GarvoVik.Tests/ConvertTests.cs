@@ -16,7 +16,7 @@ namespace GarvoVik.Tests
 
         public void Dispose()
         {
-            foreach (string prefix in new[] { "Loja_", "Dup_", "Result_" }) Logs(prefix, true);
+            foreach (string prefix in new[] { "Loja_", "Dup_", "Armazem_", "Result_" }) Logs(prefix, true);
         }
 
         private const string ExecPassword = "<EXEC_PASSWORD>";
@@ -97,10 +97,28 @@ namespace GarvoVik.Tests
                 Assert.Contains("Chaves duplicadas Artigos.UQ_Artigos_Codigo", log);
                 Assert.Contains("The duplicate key value is (abc-1)", log);
                 Assert.Contains("Chaves duplicadas Cidades.IX_Cidades_Nome", log);
+                Assert.Contains("Chaves duplicadas Paises.PK_Paises", log);
                 Assert.DoesNotContain("Falha na verificação", log);
                 Assert.Empty(Directory.GetFiles(server.BackupDir));
                 w.Click("butConnect");
                 Assert.Equal("Latin1_General_CS_AS", w.List.getColumnValue(w.Row("Dup"), "Collation", true));
+            }
+        }
+
+        [Fact]
+        public void Converter_ATableThatFailsPutsTheDatabaseAmongTheFailures()
+        {
+            using (var server = new StandIn("convert.sql"))
+            using (var w = new MainWindow())
+            {
+                w.Connect(server);
+                Convert(w, "Armazem");
+
+                Assert.Equal(2, w.Messages.Count);
+                Assert.StartsWith("Ocorreu na conversão.", w.Messages[0]);
+                Assert.StartsWith("FIM!", w.Messages[1]);
+                string report = w.Find<RichTextBox>("richTextBox1").Text.Replace("\n\n", "\n");
+                Assert.Contains("convertidas com sucesso:\nFalhas reportadas\nArmazem", report);
             }
         }
 

@@ -93,6 +93,7 @@ namespace GarvoVik.Tests
             string start = "";
             Assert.Equal("Em 10/12/2026.", MainMod.FormataTexto_GData("Em <[yyyymmdd]>2026-12-10.", "dd/MM/yyyy", ref start));
             Assert.Equal("2026-12-10", start);
+            Assert.Equal("10/12/2026: entrega", MainMod.FormataTexto_GData("<[yyyymmdd]>2026-12-10: entrega", "dd/MM/yyyy", ref start));
 
             var list = new List<string> { "a" };
             List<string> copy = MainMod.CloneObject(list);
@@ -109,7 +110,7 @@ namespace GarvoVik.Tests
             Assert.Equal("2026/12", StrFunctions.GData(new DateTime(2026, 12, 10), "yyyy/MM"));
             Assert.Equal("10/12/2026", StrFunctions.GData(new DateTime(2026, 12, 10)));
             Assert.Equal("0,12", StrFunctions.FDNum(0.125, 2));
-            Assert.Equal("1234,57", StrFunctions.FDNum(1234.567, 2, ".", ","));
+            Assert.Equal("1.234,50", StrFunctions.FDNum(1234.5, 2, ".", ","));
             Assert.Equal("Fevereiro", StrFunctions.Esel_Chave("02", StrFunctions.Lista_Meses));
             Assert.Equal("Fev", StrFunctions.Meses(2, false));
             Assert.Equal("005", StrFunctions.Zerar("5", 3));

@@ -59,6 +59,7 @@ namespace GarvoVik
                 }
                 catch
                 {
+                    bRes = false;
                 }
             }
             return bRes;
@@ -158,6 +159,7 @@ namespace GarvoVik
                 cmd.Connection = connDb;
                 cmd.CommandText = SQL;
                 cmd.ExecuteNonQuery();
+                cmd.Dispose();
                 bRes = true;
             }
             catch (System.Exception)

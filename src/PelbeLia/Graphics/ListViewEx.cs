@@ -123,7 +123,8 @@ namespace GarvoVik
         public void setColumnValue(string Key, string ColumnName, object value)
         {
             int idx = getItemIndex(Key);
-            setColumnValue(idx, ColumnName, value);
+            if (idx >= 0)
+                setColumnValue(idx, ColumnName, value);
         }
 
         public void setColumnValue(int itemIndex, string ColumnName, object value)

@@ -35,9 +35,12 @@ namespace GarvoVik
                 if (!this.DesignMode)
                 {
                     mTmrHwnd.Stop();
+                    if (mFParent != null)
+                        mFParent.KeyDown -= new KeyEventHandler(mFParent_KeyDown);
                     mFParent = MainMod.getControlParentForm(this);
                     mFParent.KeyDown += new KeyEventHandler(mFParent_KeyDown);
                     DrawMode = TabDrawMode.OwnerDrawFixed;
+                    DrawItem -= new DrawItemEventHandler(eTabControl_DrawItem);
                     DrawItem += new DrawItemEventHandler(eTabControl_DrawItem);
                 }
                 else
@@ -69,7 +72,7 @@ namespace GarvoVik
             {
                 string s = TabPages[i].Text;
                 int n = s.IndexOf("&");
-                if (n >= 0)
+                if (n >= 0 && n + 1 < s.Length)
                 {
                     s1[i] = s.Substring(n + 1, 1).ToUpper();
                 }
@@ -110,6 +113,7 @@ namespace GarvoVik
                     Rectangle tabRect = GetTabRect(e.Index);
                     tabRect.Y = tabRect.Y + 4;
                     g.DrawString($" {TabPages[e.Index].Text} ", this.Font, SystemBrushes.WindowText, tabRect, sf);
+                    sf.Dispose();
                 }
                 catch
                 {

@@ -90,8 +90,9 @@ namespace GarvoVik
                 {
                     try
                     {
+                        bool same = SelectedIndex == n;
                         SelectedIndex = n;
-                        if (onSelClick != null)
+                        if (same && onSelClick != null)
                         {
                             onSelClick(this, aChaves[n]);
                         }
@@ -130,7 +131,7 @@ namespace GarvoVik
 
         private void eCombo_SelectedIndexChanged(object sender, EventArgs e)
         {
-            if (onSelClick != null)
+            if (onSelClick != null && SelectedIndex >= 0)
             {
                 onSelClick(this, aChaves[SelectedIndex]);
             }

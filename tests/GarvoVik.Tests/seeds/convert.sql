@@ -12,3 +12,11 @@ CREATE STATISTICS [ST_Clientes_Cidade_Nome] ON [Clientes] ([Cidade], [Nome])
 INSERT INTO [Clientes] ([Codigo], [Nome], [Email], [Cidade], [Notas]) VALUES
     ('C1', N'Ana', 'ana@x.pt', 'Lisboa', N'vip'), ('C2', N'Rui', NULL, 'lisboa', NULL), ('c3', N'Inês', 'ines@x.pt', 'Porto', NULL)
 GO
+CREATE DATABASE [Armazem] COLLATE Latin1_General_CS_AS
+GO
+USE [Armazem]
+GO
+CREATE TABLE [Linhas Guia] ([Numero] int NOT NULL, [Artigo] varchar(20) NOT NULL)
+CREATE NONCLUSTERED INDEX [IX_Linhas_Artigo] ON [Linhas Guia] ([Artigo])
+CREATE TABLE [Zonas] ([Nome] varchar(20) NULL)
+GO

@@ -9,3 +9,7 @@ CREATE TABLE [Cidades] ([Nome] nvarchar(40) NOT NULL)
 CREATE UNIQUE NONCLUSTERED INDEX [IX_Cidades_Nome] ON [Cidades] ([Nome])
 INSERT INTO [Cidades] ([Nome]) VALUES (N'Évora'), (N'Evora')
 GO
+CREATE TABLE [Paises] ([Codigo] varchar(3) NOT NULL)
+ALTER TABLE [Paises] ADD CONSTRAINT [PK_Paises] PRIMARY KEY CLUSTERED ([Codigo])
+INSERT INTO [Paises] ([Codigo]) VALUES ('PT'), ('pt')
+GO
