@@ -15,10 +15,10 @@ namespace GarvoVik
             {
                 DateTime dt;
                 dt = Convert.ToDateTime(data);
-                int ano = dt.Month;
-                int mes = dt.Year;
+                int ano = dt.Year;
+                int mes = dt.Month;
                 int dia = dt.Day;
-                return string.Format("{0}-{1}-{2}", mes.ToString(), Zerar(ano.ToString(), 2, "0"), Zerar(dia.ToString(), 2, "0"));
+                return string.Format("{0}-{1}-{2}", ano.ToString(), Zerar(mes.ToString(), 2, "0"), Zerar(dia.ToString(), 2, "0"));
             }
             catch (Exception)
             {

@@ -708,24 +708,24 @@ namespace GarvoVik
                                     this.CheckKeys(conn, tablesInfo[ii]);
                                 }
                             }
-                            System.Text.StringBuilder xBuilder = new StringBuilder();
+                            System.Text.StringBuilder sbKeyErrors = new StringBuilder();
 
                             for (int ii = 0; ii < tablesInfo.Count; ii++)
                             {
                                 if (tablesInfo[ii].sbErrors.Length > 0)
                                 {
-                                    xBuilder.Append(tablesInfo[ii].sbErrors.ToString());
+                                    sbKeyErrors.Append(tablesInfo[ii].sbErrors.ToString());
                                 }
                             }
 
-                            if (xBuilder.Length > 0)
+                            if (sbKeyErrors.Length > 0)
                             {
                                 sbErr.AppendLine("\\par");
                                 sbErr.AppendLine(DB_Name);
                                 sbErr.AppendLine("\\par");
 
                                 writer.WriteLine("Não é possível continuar a operação. Foram encontradas potenciais chaves duplicadas");
-                                writer.WriteLine(xBuilder.ToString());
+                                writer.WriteLine(sbKeyErrors.ToString());
 
                                 cmd.Dispose();
                                 conn.Close();

@@ -105,15 +105,15 @@ namespace GarvoVik
             }
             get
             {
-                string sType = "";
+                string sChave = "";
                 if (aChaves != null)
                 {
                     if (aChaves.Count > 0)
                     {
-                        sType = aChaves[SelectedIndex];
+                        sChave = aChaves[SelectedIndex];
                     }
                 }
-                return sType;
+                return sChave;
             }
         }
 
