@@ -49,7 +49,7 @@ namespace GarvoVik {
                 StringBuilder sb = new StringBuilder();
                 for (int i = 0; i < vstr.Length; i++) {
                     string c = vstr.Substring(i, 1);
-                    try { int vi = int.Parse(c); sb.Append(c); } catch {
+                    try { int.Parse(c); sb.Append(c); } catch {
                         if (c.Equals("-")) { sb.Append(CultureInfo.CurrentCulture.NumberFormat.NegativeSign); }
                         else if (c.Equals(".")) { sb.Append(CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator); }
                     }
@@ -66,13 +66,13 @@ namespace GarvoVik {
             if (value == null) { return 0; }
             string vstr = value.ToString();
             try {
-                decimal d = decimal.Parse(vstr);
+                decimal.Parse(vstr);
             }
             catch {
                 StringBuilder sb = new StringBuilder();
                 for (int i = 0; i < vstr.Length; i++) {
                     string c = vstr.Substring(i, 1);
-                    try { int vi = int.Parse(c); sb.Append(c); } catch {
+                    try { int.Parse(c); sb.Append(c); } catch {
                         if (c.Equals("-")) { sb.Append(CultureInfo.CurrentCulture.NumberFormat.NegativeSign); }
                         else if (c.Equals(".")) { sb.Append(CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator); }
                     }
@@ -256,9 +256,7 @@ namespace GarvoVik {
             }
         }
         public static String DateTimeToPdata(DateTime data) {
-            String retorno = "";
-            retorno = String.Format("{0}-{1}-{2}", Zerar(data.Year.ToString(), 4, "0"), Zerar(data.Month.ToString(), 2, "0"), Zerar(data.Day.ToString(), 2, "0"));
-            return retorno;
+            return String.Format("{0}-{1}-{2}", Zerar(data.Year.ToString(), 4, "0"), Zerar(data.Month.ToString(), 2, "0"), Zerar(data.Day.ToString(), 2, "0"));
         }
         public static DateTime DataHoraToDateTime(String data_hora) {
             String[] drh = data_hora.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);

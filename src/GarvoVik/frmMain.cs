@@ -71,7 +71,7 @@ namespace GarvoVik
 
                 this.lvwDatabases.Items.Clear();
 
-                System.Data.SqlClient.SqlCommand cmd= new System.Data.SqlClient.SqlCommand();;
+                System.Data.SqlClient.SqlCommand cmd= new System.Data.SqlClient.SqlCommand();
                 cmd.Connection = conn;
                 cmd.CommandText="sp_helpdb";
                 using(System.Data.SqlClient.SqlDataReader cursor = cmd.ExecuteReader())
@@ -223,7 +223,7 @@ namespace GarvoVik
                     }
                 }
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 throw;
             }
@@ -337,8 +337,7 @@ namespace GarvoVik
                         retList.Clear();
                         while (cursor.Read())
                         {
-                            string drop_script = "";
-                            drop_script = string.Format(" ALTER TABLE [{0}] DROP CONSTRAINT [{1}]",
+                            string drop_script = string.Format(" ALTER TABLE [{0}] DROP CONSTRAINT [{1}]",
                                 cursor["TableName"].ToString(),
                                 cursor["name"].ToString());
 
@@ -350,7 +349,7 @@ namespace GarvoVik
                     }
                 }
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 throw;
             }
@@ -376,8 +375,7 @@ namespace GarvoVik
                         retList.Clear();
                         while (cursor.Read())
                         {
-                            string drop_script = "";
-                            drop_script = string.Format(" DROP statistics [{0}].[{1}]",
+                            string drop_script = string.Format(" DROP statistics [{0}].[{1}]",
                                 table_name,
                                 cursor["Statistics_Name"].ToString());
                             System.Text.StringBuilder sbKeys = new System.Text.StringBuilder();
@@ -405,7 +403,7 @@ namespace GarvoVik
                     }
                 }
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 throw;
             }
@@ -521,8 +519,7 @@ namespace GarvoVik
                         retList.Clear();
                         while (cursor.Read())
                         {
-                            string drop_script = "";
-                            drop_script = string.Format(" DROP INDEX [{1}] ON [{0}]",
+                            string drop_script = string.Format(" DROP INDEX [{1}] ON [{0}]",
                                 cursor["TableName"].ToString(),
                                 cursor["name"].ToString());
 
@@ -534,7 +531,7 @@ namespace GarvoVik
                     }
                 }
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 throw;
             }
@@ -611,7 +608,7 @@ namespace GarvoVik
                     {
 
                         string DB_Name = this.lvwDatabases.getColumnValue(zz, "Name", true).ToString();
-                        System.Data.SqlClient.SqlConnection conn; ;
+                        System.Data.SqlClient.SqlConnection conn;
                         conn = new System.Data.SqlClient.SqlConnection();
 
                         conn.ConnectionString = MainMod.ConnStrManual(this.txtServer.Text, DB_Name,
@@ -1170,16 +1167,12 @@ namespace GarvoVik
              * with the new collation, using the data types reported by sp_help
              */
 
-            string create_script;
-
-            create_script = idx.create_script;
+            string create_script = idx.create_script;
 
             if (create_script.ToLower().Contains("unique") || create_script.ToLower().Contains("primary key"))
             {
 
                 // Get index name ...
-                int Li = create_script.IndexOf("[");
-                int Lf = create_script.IndexOf("]");
                 string index_name = idx.pkname;
 
                 System.Collections.Generic.List<string> colsInIndex = new List<string>();
@@ -1259,7 +1252,7 @@ namespace GarvoVik
                                         if (colsInIndex[ii].Equals(dr[0].ToString(), StringComparison.InvariantCultureIgnoreCase))
                                         {
                                             ColsToCreate cls = new ColsToCreate();
-                                            cls.colName = colsInIndex[ii].ToString();
+                                            cls.colName = colsInIndex[ii];
                                             //get type
                                             if (dr["type"].ToString().ToLower().Equals("numeric"))
                                             {
@@ -1364,8 +1357,7 @@ namespace GarvoVik
                         // By colls we predict the sizes, data types and collations of the columns of the index ...
                         for (int ll = 0; ll < Colls.Count; ll++)
                         {
-                            string cmdStr = string.Format("Alter Table [{0}] Add [{1}] {2}", tmpTable, Colls[ll].colName, Colls[ll].colDataType);
-                            cmd.CommandText = cmdStr;
+                            cmd.CommandText = string.Format("Alter Table [{0}] Add [{1}] {2}", tmpTable, Colls[ll].colName, Colls[ll].colDataType);
                             cmd.ExecuteNonQuery();
 
                         }
@@ -1443,8 +1435,6 @@ namespace GarvoVik
 
             System.Text.StringBuilder sb = new StringBuilder();
 
-            sb = new StringBuilder();
-
             sb.AppendLine(" SELECT c.name,c.max_length as Data_MaxLen,c.collation_name,TYP.name AS DataTypeName, TYP.max_length AS Type_MaxLen, c.is_nullable  ");
             sb.AppendLine(" FROM SYS.COLUMNS c ");
             sb.AppendLine(" JOIN SYS.TABLES t ON t.object_id = c.object_id ");
@@ -1464,8 +1454,7 @@ namespace GarvoVik
                 string db_col_collation = dr["collation_name"].ToString();
                 string db_col_name = dr["name"].ToString();
                 string dataTypeName = dr["DataTypeName"].ToString();
-                string maxLen = "";
-                maxLen = dr["Data_MaxLen"].ToString();
+                string maxLen = dr["Data_MaxLen"].ToString();
 
                 if (dataTypeName.ToLower().StartsWith("n") && !dataTypeName.ToLower().Equals("numeric"))
                 {
@@ -1503,7 +1492,6 @@ namespace GarvoVik
 
                     if (db_col_collation != null)
                     {
-                        string back_col_bd = alter_table_string;
                         if (db_col_collation.Trim().Length > 0)
                         {
                             try
@@ -1538,8 +1526,6 @@ namespace GarvoVik
             cmd.Transaction = trans;
 
             System.Text.StringBuilder sb = new StringBuilder();
-
-            sb = new StringBuilder();
 
             sb.AppendLine(" SELECT c.name,c.max_length as Data_MaxLen,c.collation_name,TYP.name AS DataTypeName, TYP.max_length AS Type_MaxLen ");
             sb.AppendLine(" FROM SYS.COLUMNS c ");

@@ -346,7 +346,7 @@ namespace GarvoVik
             string newKey = "";
             if (Key.Trim().Length == 0)
             {
-                newKey = $"K{idx.ToString()}";
+                newKey = $"K{idx}";
             }
             else
             {
