@@ -232,12 +232,12 @@ namespace GarvoVik {
         }
         public static char getKeyCharFromKey(KeyEventArgs k) {
             int kv = k.KeyValue;
-            if (!k.Shift && kv >= 65 && kv <= 90) {
+            if (!k.Shift && kv >= (int)Keys.A && kv <= (int)Keys.Z) {
                 //Letras sem o shift precionado.
                 return (char)(kv + 32);
-            } else if (!k.Shift && k.KeyValue >= 96 && k.KeyValue <= 105) {
+            } else if (!k.Shift && k.KeyValue >= (int)Keys.NumPad0 && k.KeyValue <= (int)Keys.NumPad9) {
                 //Numeros do teclado numérico
-                return (char)((kv - 97) + 49);
+                return (char)((kv - (int)Keys.NumPad1) + '1');
             }
             return (char)kv;
         }
@@ -247,7 +247,7 @@ namespace GarvoVik {
             } else { return null; }
         }
         public static void ControlEnter(Form form, System.Windows.Forms.KeyPressEventArgs e) {
-            if (e.KeyChar == 13) {
+            if (e.KeyChar == (char)Keys.Enter) {
                 e.Handled = true;
                 form.SelectNextControl(form.ActiveControl, true, true, true, true);
             } else if (e.KeyChar == (char)Keys.Escape) {

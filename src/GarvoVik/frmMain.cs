@@ -40,7 +40,7 @@ namespace GarvoVik
                 SelectNextControl(this.ActiveControl, true, true, true, true);
                 e.Handled = true;
             }
-            else if (e.KeyChar == (char)27)
+            else if (e.KeyChar == (char)Keys.Escape)
             {
                 // Move focus to the previous control
                 SelectNextControl(this.ActiveControl, false, true, true, true);
